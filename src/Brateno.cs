@@ -25,6 +25,10 @@ namespace Brateno
     }
     public string Code { get;
     }
+    public BratenoApiException(int status,string code) : base($"BrateNo API error {status}: {code}")
+    {
+      Status = status;Code = code;
+    }
   }
 
   public sealed class BratenoClient : IDisposable
