@@ -1,9 +1,6 @@
 #if !NETSTANDARD2_0 && !NETSTANDARD2_1
 #nullable enable
 #endif
-#pragma warning disable CA1031
-#pragma warning disable CA1707
-#pragma warning disable CA1861
 using System;
 using System.Collections.Generic;
 using System.Linq;
